@@ -29,5 +29,30 @@ namespace SnagItADMgr.Tests
                 Registry.CurrentUser.DeleteSubKeyTree(keyPath);
             }
         }
+
+        /////////////////////////////////////////////////////////////////////////////
+        [Fact]
+        public void SetupShadowCopyOnDefaultAppDomainTurnsShadowCopyingOn()
+        {
+            AppDomainSetup ads = new AppDomainSetup();
+            ads.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
+            AppDomain appDomain = AppDomain.CreateDomain("Shadow copy test", null, ads);
+
+            try
+            {
+                Assert.False(appDomain.ShadowCopyFiles);
+                appDomain.DoCallBack(SetupShadowCopy);
+                Assert.True(appDomain.ShadowCopyFiles);
+            }
+            finally
+            {
+                AppDomain.Unload(appDomain);
+            }
+        }
+
+        private static void SetupShadowCopy()
+        {
+            Assert.Equal(SnagItADMgr.errRegisterSuccess, SnagItADMgr.SetupShadowCopyOnDefaultAppDomain(""));
+        }
     }
 }

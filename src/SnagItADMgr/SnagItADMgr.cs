@@ -23,7 +23,7 @@ namespace SnagItADMgr
         public static int SetupShadowCopyOnDefaultAppDomain(string dllpath)
         {
             // Returns success whatever the outcome. The path argument is not read.
-            AppDomain.CurrentDomain.SetupInformation.ShadowCopyFiles = "true";
+            AppDomain.CurrentDomain.SetShadowCopyFiles();
             return errRegisterSuccess;
         }
 
