@@ -203,6 +203,12 @@ namespace SnagItADMgr
             }
             catch (Exception e)
             {
+                // a domain made for this call and not cached goes away with the failure
+                if (!exists)
+                {
+                    AppDomain.Unload(appDomain);
+                }
+
                 System.Windows.Forms.MessageBox.Show("5 - Exception " + e.Message);
             }
 
