@@ -48,8 +48,7 @@ namespace SnagItADMgr
             catch (Exception e)
             {
                 int result = errRegisterFailed;
-                string x = Path.GetFileNameWithoutExtension(dllpath);
-                string errMsg = x;
+                string errMsg = Path.GetFileNameWithoutExtension(dllpath);
                 errMsg += " Output Install Failed";
                 string msg = "";
 

@@ -61,8 +61,7 @@ namespace SnagItADMgr
             }
             catch (Exception e)
             {
-                string x = Path.GetFileNameWithoutExtension(dllpath);
-                string errMsg = x;
+                string errMsg = Path.GetFileNameWithoutExtension(dllpath);
                 errMsg += " Output Install Failed";
 
                 string msg = "Exception : " + e.Message;
