@@ -112,7 +112,7 @@ namespace SnagItADMgr
 
             AppDomain.Unload( appDomain );
 
-            return 1;
+            return errRegisterFailed;
         }
 
         public static int UnloadAppDomainFor(string dllpath)
